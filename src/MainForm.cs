@@ -237,7 +237,7 @@ namespace JalvaLin
         }
 
         /// <summary>Basic display adapter means Windows replaced the real driver.</summary>
-        static string IntegratedName(Specs s)
+        internal static string IntegratedName(Specs s)
         {
             // Picks the first adapter whose name does not contain "basic", compared without case.
             // If every name has it, the first adapter is used, and with no adapters the row shows
